@@ -78,7 +78,7 @@ namespace wp8svc.Tests
             File.WriteAllText(m.Messages, "");
         }
 
-        public static void Kill()
+        internal static void Kill()
         {
             foreach (Process p in new[] { "StartCalreza", "PopupWindow", "CalrezaClient" }.SelectMany(Process.GetProcessesByName))
             {
@@ -109,11 +109,13 @@ namespace wp8svc.Tests
         public void RunsUnderMonoServiceAndStartsTheStarterUntilStopped()
         {
             string devices = m.Folder("service-devices");
-            var info = new ProcessStartInfo("mono-service", "--debug -l:" + Path.Combine(m.Root, "lock") + " wp8svc.exe") { UseShellExecute = false };
+            string lockFile = Path.Combine(m.Root, "lock");
+            var info = new ProcessStartInfo("mono-service", "--debug -l:" + lockFile + " wp8svc.exe") { UseShellExecute = false };
             info.EnvironmentVariables["WMI_PNP_DEVICES"] = devices;
             using (Process service = Process.Start(info))
             {
-                Thread.Sleep(3000);
+                Assert.True(WaitFor(() => File.Exists(lockFile)));
+                Thread.Sleep(2000);
                 Plug(devices, @"USB\VID_045E&PID_04EC\1", "WUDFRd");
                 Assert.True(WaitFor(() => Running("StartCalreza") == 1));
                 Assert.False(service.HasExited);
