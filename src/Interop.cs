@@ -9,7 +9,7 @@ namespace wp8svc
         {
             ProcessStartInfo info = new ProcessStartInfo(app);
             info.UseShellExecute = false;
-            info.WorkingDirectory = workingDirectory ?? string.Empty;
+            info.WorkingDirectory = workingDirectory;
             Process.Start(info).Dispose();
         }
     }

@@ -42,10 +42,10 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
             }
         }
     }
+    if (f)
+        fclose(f);
     if (size <= 0)
         return 0;
     snprintf(ret, size, "%s", value);
-    if (f)
-        fclose(f);
     return (int)strlen(ret);
 }
