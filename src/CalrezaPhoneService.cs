@@ -95,6 +95,7 @@ namespace wp8svc
                 RegistryKey installPath = Registry.LocalMachine.OpenSubKey(s);
                 string path = installPath.GetValue("Path").ToString();
                 string App_DIR = installPath.GetValue("localAppData").ToString();
+                installPath.Close();
                 string systemPath = Environment.GetEnvironmentVariable("windir");
                 string XMLPath = App_DIR + @"\CalrezaClient\Data";
                 string unCheckXMLPath = App_DIR + @"\CalrezaClient\Data\PushAppRecordXML.xml";
@@ -110,9 +111,9 @@ namespace wp8svc
                     {
                         StreamReader strReader = new StreamReader(App_DIR + @"\CalrezaClient\Data\ConnectedWP8Features.dat");
                         string str = strReader.ReadToEnd();
+                        strReader.Close();
                         StreamReader strReader1 = new StreamReader(App_DIR + @"\CalrezaClient\Data\ConnectedWP81Features.dat");
                         string str1 = strReader1.ReadToEnd();
-                        strReader.Close();
                         strReader1.Close();
                         if (str.Contains("true") || str1.Contains("true"))
                         {
@@ -253,6 +254,7 @@ namespace wp8svc
             RegistryKey installPath = Registry.LocalMachine.OpenSubKey(s);
             var path = installPath.GetValue("Path").ToString();
             string App_DIR = installPath.GetValue("localAppData").ToString();
+            installPath.Close();
             string systemPath = Environment.GetEnvironmentVariable("windir");
             string XMLPath = App_DIR + @"\CalrezaClient\Data";
             string xapPath = App_DIR + @"\CalrezaClient\Data\XMLXXX.xml";
@@ -288,7 +290,7 @@ namespace wp8svc
                                                 }
                                                 catch
                                                 {
-                                                    File.Create(xapPath3);
+                                                    File.Create(xapPath3).Close();
                                                 }
                                             }
                                         }
@@ -495,6 +497,7 @@ namespace wp8svc
                                             s = s + "\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\calreza";
                                             RegistryKey installPath = Registry.LocalMachine.OpenSubKey(s);
                                             var path = installPath.GetValue("Path").ToString();
+                                            installPath.Close();
                                             string systemPath = Environment.GetEnvironmentVariable("windir");
                                             Interop.CreateProcess(path + @"\StartCalreza.exe", systemPath);
                                         }
@@ -535,6 +538,7 @@ namespace wp8svc
             bool bo = false;
             foreach (Process thisProc in Process.GetProcessesByName("CalrezaClient"))
             {
+                thisProc.Dispose();
                 bo = true;
             }
             return bo;
