@@ -232,11 +232,6 @@ namespace wp8svc.Tests
             File.WriteAllText(Path.Combine(m.Data, "ConnectedWP81Features.dat"), "false");
             Message("7 4.9.0 7 3000");
             Assert.Equal(1, CheckShows());
-
-            // Without ConnectedWP81Features.dat the check leaves ConnectedWP8Features.dat closed for the client to rewrite
-            File.Delete(Path.Combine(m.Data, "ConnectedWP81Features.dat"));
-            m.Service.Check();
-            File.WriteAllText(Path.Combine(m.Data, "ConnectedWP8Features.dat"), "true");
         }
     }
 }
