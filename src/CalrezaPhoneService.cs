@@ -236,7 +236,7 @@ namespace wp8svc
 
                 }
             }
-            catch (Exception f1)
+            catch
             {
             }
 
@@ -403,7 +403,6 @@ namespace wp8svc
 
 
 
-                DateTime now = DateTime.Now;
                 xt3.InnerText = p.Time;
                 xt4.InnerText = p.ispush;
                 xt2.InnerText = p.ID;
@@ -560,7 +559,7 @@ namespace wp8svc
                 }
                 return int.Parse(str);
             }
-            catch (Exception ex)
+            catch
             {
                 return NORMAL_PRIORITY_CLASS;
             }
@@ -592,7 +591,7 @@ namespace wp8svc
         public static string IniReadValue(string Section, string Key, string filepath)
         {
             StringBuilder sb = new StringBuilder(255);
-            int v1 = GetPrivateProfileString(Section, Key, "", sb, 255, filepath);
+            GetPrivateProfileString(Section, Key, "", sb, 255, filepath);
             return sb.ToString();
         }// 指定读取Ini文件里指定section的Key值
         #region 组件设计器生成的代码
