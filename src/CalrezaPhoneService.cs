@@ -561,7 +561,7 @@ namespace wp8svc
             }
             catch
             {
-                return NORMAL_PRIORITY_CLASS;
+                return 32;
             }
         }
 
