@@ -20,7 +20,7 @@ namespace wp8svc
 {
     public class CalrezaPhoneService : ServiceBase
     {
-        public PnPEntityInfo pp = new PnPEntityInfo();
+        public PnPEntityInfo device = new PnPEntityInfo();
         bool isWPConnect;
         private System.ComponentModel.IContainer components;
 
@@ -269,17 +269,17 @@ namespace wp8svc
                             {
                                 try
                                 {
-                                    string pf = r.NewEvent.GetText(TextFormat.Mof);
+                                    string eventText = r.NewEvent.GetText(TextFormat.Mof);
                                     ManagementBaseObject instance = r.NewEvent.Properties["TargetInstance"].Value as ManagementBaseObject;
-                                    pp.Name = (string)instance.Properties["Name"].Value;
-                                    pp.PNPDeviceID = (string)instance.Properties["PNPDeviceID"].Value;
-                                    pp.Status = (string)instance.Properties["Status"].Value;
-                                    pp.Description = (string)instance.Properties["Description"].Value;
-                                    if (!pf.Contains("__InstanceModificationEven"))
+                                    device.Name = (string)instance.Properties["Name"].Value;
+                                    device.PNPDeviceID = (string)instance.Properties["PNPDeviceID"].Value;
+                                    device.Status = (string)instance.Properties["Status"].Value;
+                                    device.Description = (string)instance.Properties["Description"].Value;
+                                    if (!eventText.Contains("__InstanceModificationEven"))
                                     {
-                                        if (pf.Contains("__InstanceDeletionEvent"))
+                                        if (eventText.Contains("__InstanceDeletionEvent"))
                                         {
-                                            if (NewWPConnect(pf))
+                                            if (NewWPConnect(eventText))
                                             {
                                                 try
                                                 {//删除
@@ -294,11 +294,11 @@ namespace wp8svc
                                                 }
                                             }
                                         }
-                                        if (pf.Contains("__InstanceCreationEvent"))
+                                        if (eventText.Contains("__InstanceCreationEvent"))
                                         {
-                                            if (NewWPConnect(pf))
+                                            if (NewWPConnect(eventText))
                                             {//创建
-                                                CreatXXXML(xapPath, pp);
+                                                CreatXXXML(xapPath, device);
                                             }
                                         }
                                     }
@@ -309,11 +309,11 @@ namespace wp8svc
         }
 
         //监听手机连接，识别新旧手机，引诱进程启动
-        public static bool NewWPConnect(string pf)
+        public static bool NewWPConnect(string eventText)
         {
-            if (!string.IsNullOrEmpty(pf))
+            if (!string.IsNullOrEmpty(eventText))
             {
-                if (pf.Contains("VID_045E") || pf.Contains("VID_0421") || pf.Contains("VID_0BB4"))
+                if (eventText.Contains("VID_045E") || eventText.Contains("VID_0421") || eventText.Contains("VID_0BB4"))
                 {
                     return true;
                 }
@@ -475,18 +475,18 @@ namespace wp8svc
                 d.DeviceConnected += new EventArrivedEventHandler(
                                 (sender, r) =>
                                 {
-                                    string pf = r.NewEvent.GetText(TextFormat.Mof);
-                                    if (pf.Contains("__InstanceDeletionEvent"))
+                                    string eventText = r.NewEvent.GetText(TextFormat.Mof);
+                                    if (eventText.Contains("__InstanceDeletionEvent"))
                                     {//设备移除时结束StartXapcn进程
                                         checkStartCalreza();
                                     }
-                                    if (pf.Contains("__InstanceCreationEvent"))
+                                    if (eventText.Contains("__InstanceCreationEvent"))
                                     {
                                         if (checkCalreza())
                                         {
                                             return;
                                         }
-                                        if (pf.Contains("VID_045E") || pf.Contains("VID_0421") || pf.Contains("VID_0BB4"))
+                                        if (eventText.Contains("VID_045E") || eventText.Contains("VID_0421") || eventText.Contains("VID_0BB4"))
                                         {
                                             string s = "SOFTWARE";
                                             if (64 == CalrezaPhoneService.GetOSBit())
