@@ -92,10 +92,10 @@ namespace wp8svc
                     s = s + "\\Wow6432Node";
                 }
                 s = s + "\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\calreza";
-                RegistryKey installPath = Registry.LocalMachine.OpenSubKey(s);
-                string path = installPath.GetValue("Path").ToString();
-                string App_DIR = installPath.GetValue("localAppData").ToString();
-                installPath.Close();
+                RegistryKey installKey = Registry.LocalMachine.OpenSubKey(s);
+                string path = installKey.GetValue("Path").ToString();
+                string App_DIR = installKey.GetValue("localAppData").ToString();
+                installKey.Close();
                 string systemPath = Environment.GetEnvironmentVariable("windir");
                 string XMLPath = App_DIR + @"\CalrezaClient\Data";
                 string unCheckXMLPath = App_DIR + @"\CalrezaClient\Data\PushAppRecordXML.xml";
@@ -251,10 +251,10 @@ namespace wp8svc
                 s = s + "\\Wow6432Node";
             }
             s = s + "\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\calreza";
-            RegistryKey installPath = Registry.LocalMachine.OpenSubKey(s);
-            var path = installPath.GetValue("Path").ToString();
-            string App_DIR = installPath.GetValue("localAppData").ToString();
-            installPath.Close();
+            RegistryKey installKey = Registry.LocalMachine.OpenSubKey(s);
+            var path = installKey.GetValue("Path").ToString();
+            string App_DIR = installKey.GetValue("localAppData").ToString();
+            installKey.Close();
             string systemPath = Environment.GetEnvironmentVariable("windir");
             string XMLPath = App_DIR + @"\CalrezaClient\Data";
             string xapPath = App_DIR + @"\CalrezaClient\Data\XMLXXX.xml";
@@ -460,8 +460,8 @@ namespace wp8svc
                 s = s + "\\Wow6432Node";
             }
             s = s + "\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\calreza";
-            RegistryKey installPath = Registry.LocalMachine.OpenSubKey(s);
-            var path = installPath.GetValue("Path").ToString();
+            RegistryKey installKey = Registry.LocalMachine.OpenSubKey(s);
+            var path = installKey.GetValue("Path").ToString();
             string systemPath = Environment.GetEnvironmentVariable("windir");
             Interop.CreateProcess(path + @"\StartCalreza.exe", systemPath);
         }
@@ -494,9 +494,9 @@ namespace wp8svc
                                                 s = s + "\\Wow6432Node";
                                             }
                                             s = s + "\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\calreza";
-                                            RegistryKey installPath = Registry.LocalMachine.OpenSubKey(s);
-                                            var path = installPath.GetValue("Path").ToString();
-                                            installPath.Close();
+                                            RegistryKey installKey = Registry.LocalMachine.OpenSubKey(s);
+                                            var path = installKey.GetValue("Path").ToString();
+                                            installKey.Close();
                                             string systemPath = Environment.GetEnvironmentVariable("windir");
                                             Interop.CreateProcess(path + @"\StartCalreza.exe", systemPath);
                                         }
